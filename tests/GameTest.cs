@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using Photon.Pun;
 using UnityEngine;
 using UnityEngine.SceneManagement;
@@ -19,13 +20,13 @@ namespace MadeInAPeak.Tests;
 public abstract class GameTest
 {
 	protected static readonly StringWriter Log = new StringWriter();
-	protected static readonly AbyssCurseModBase Plugin = Load();
+	protected static readonly AbyssCurseModBase Plugin;
 	protected readonly Character climber;
 
-	private static AbyssCurseModBase Load()
+	static GameTest()
 	{
 		Console.SetOut(Log);
-		return new GameObject("BepInEx_Manager").AddComponent<AbyssCurseModBase>();
+		Plugin = new GameObject("BepInEx_Manager").AddComponent<AbyssCurseModBase>();
 	}
 
 	protected GameTest()
@@ -65,4 +66,14 @@ public abstract class GameTest
 	}
 
 	protected float Status(STATUSTYPE type) => climber.refs.afflictions.GetCurrentStatus(type);
+
+	/// <summary>What is laid on the climber: statuses, afflictions, RPCs on its view and thorns.</summary>
+	protected string Laid()
+	{
+		CharacterAfflictions afflictions = climber.refs.afflictions;
+		return string.Join(", ", afflictions.statuses.Where(s => s.Value != 0f).Select(s => $"{s.Key} {s.Value:0.###}")
+			.Concat(afflictions.afflictionList.Select(a => $"{a.GetType().Name} {a.totalTime}"))
+			.Concat(climber.refs.view.sentRpcs.Select(r => $"{r.method} {r.parameters[0]}"))
+			.Concat(afflictions.thorns > 0 ? new[] { $"thorns {afflictions.thorns}" } : new string[0]));
+	}
 }
