@@ -15,7 +15,7 @@ namespace MadeInAPeak.Tests;
 
 /// <summary>
 /// The plugin is loaded once, as the host loads it. Each test starts in a new scene, out of any
-/// room, on a freshly laid Tropics/Roots map, with a local climber standing at 0 m.
+/// room and without Final Ascent, on a freshly laid Tropics/Roots map, with a local climber standing at 0 m.
 /// </summary>
 public abstract class GameTest
 {
@@ -34,6 +34,9 @@ public abstract class GameTest
 		SceneManager.LoadScene("Test");
 		PhotonNetwork.LeaveRoom();
 		PhotonNetwork.RaisedEvents.Clear();
+		TrueFinalAscent.FinalAscent.Active = false;
+		TrueFinalAscent.FinalAscentSegments.CurrentStage = null;
+		VoidBiome.VoidBiomeActive = false;
 		AbyssCurseModBase.localMaxHeight = float.MinValue;
 		AbyssCurseModBase.reviveGraceTimer = 0f;
 		LayMap(Segment.Tropics, BiomeType.Roots);
