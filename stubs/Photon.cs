@@ -189,6 +189,9 @@ namespace Photon.Pun
 			foreach (var target in Targets<MonoBehaviourPunCallbacks>()) target.OnPlayerEnteredRoom(player);
 		}
 
+		/// <summary>Host side: another player leaves the room.</summary>
+		public static void PlayerLeft(Player player) => players.Remove(player);
+
 		/// <summary>Host side: an event arrives from the server.</summary>
 		public static void ReceiveEvent(EventData photonEvent)
 		{
