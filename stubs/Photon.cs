@@ -57,7 +57,7 @@ namespace Photon.Realtime
 		public Hashtable CustomProperties { get; } = new Hashtable();
 	}
 
-	public enum ReceiverGroup { Others, All, MasterClient }
+	public enum ReceiverGroup { MasterClient }
 
 	public class RaiseEventOptions
 	{
@@ -72,7 +72,7 @@ namespace Photon.Realtime
 
 namespace Photon.Pun
 {
-	public enum RpcTarget { All, Others, MasterClient }
+	public enum RpcTarget { All }
 
 	public class PhotonView : MonoBehaviour
 	{
