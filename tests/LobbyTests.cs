@@ -19,9 +19,10 @@ public class LobbyTests : GameTest
 		ann.SetCustomProperties(Version("2.4.2.0"));
 		Assert.Contains("Verified Ann has MadeInAPeak.", Log.ToString());
 
+		// Each of the seven 0.5 s waits ends on the first frame at or after its time.
 		Run(3.3f);
 		Assert.Equal(3, PhotonNetwork.PlayerList.Length);
-		Run(0.5f);
+		Run(1f);
 		Assert.Equal(new[] { PhotonNetwork.LocalPlayer, ann }, PhotonNetwork.PlayerList);
 		Assert.Contains("[Warning:MadeInAPeak Mod] [Security] Kicking Bob: Missing MadeInAPeak mod.", Log.ToString());
 	}
@@ -41,7 +42,7 @@ public class LobbyTests : GameTest
 		foreach (Player newcomer in new[] { carl, dana, eve }) PhotonNetwork.PlayerEntered(newcomer);
 		PhotonNetwork.PlayerLeft(eve);
 
-		Run(4f);
+		Run(4.5f);
 
 		Assert.Equal(new[] { PhotonNetwork.LocalPlayer, dana }, PhotonNetwork.PlayerList);
 		Assert.Contains("Kicking Carl", Log.ToString());
@@ -54,7 +55,7 @@ public class LobbyTests : GameTest
 		PhotonNetwork.JoinRoom(false, new Player(2, "Finn"));
 		PhotonNetwork.PlayerEntered(new Player(3, "Gwen"));
 
-		Run(4f);
+		Run(4.5f);
 
 		Assert.Equal(3, PhotonNetwork.PlayerList.Length);
 		Assert.DoesNotContain("Kicking Finn", Log.ToString());
