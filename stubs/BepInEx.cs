@@ -10,16 +10,10 @@ namespace BepInEx
 	[AttributeUsage(AttributeTargets.Class)]
 	public class BepInPlugin : Attribute
 	{
-		public BepInPlugin(string GUID, string Name, string Version)
-		{
-			this.GUID = GUID;
-			this.Name = Name;
-			this.Version = Version;
-		}
+		/// <summary>Only the name is kept: it names the plugin's log source.</summary>
+		public BepInPlugin(string GUID, string Name, string Version) => this.Name = Name;
 
-		public string GUID { get; }
 		public string Name { get; }
-		public string Version { get; }
 	}
 
 	public abstract class BaseUnityPlugin : MonoBehaviour
