@@ -165,6 +165,7 @@ namespace MadeInAPeak
             }
 
             AbyssCurseModBase.mls.LogWarning($"[Security] Kicking {player.NickName}: Missing MadeInAPeak mod.");
+            PhotonNetwork.CloseConnection(player);
         }
     }
 

@@ -489,21 +489,24 @@ internal class CharacterHeightPatch
 		}
 
 		Transform camTransform = cachedMainCamera.transform;
+		Vector3 applied = Vector3.zero;
 
 		while (elapsed < duration)
 		{
-			// The jitter is added after rendering, once per frame, and is never undone. The
-			// camera's own update is expected to overwrite it. The amplitude only falls to 80% of
-			// intensity by the end.
+			// Once per frame, after rendering, the last jitter is taken back and a new one is
+			// added, so the camera doesn't drift. The amplitude only falls to 80% of intensity by
+			// the end.
 			yield return cachedEndOfFrame;
 
 			if (camTransform != null)
 			{
 				Vector3 jitter = UnityEngine.Random.insideUnitSphere * intensity * (1.0f - (elapsed / duration) * 0.2f);
-				camTransform.position += jitter;
+				camTransform.position += jitter - applied;
+				applied = jitter;
 			}
 			elapsed += Time.deltaTime;
 		}
+		if (camTransform != null) camTransform.position -= applied;
 	}
 
 	private static void AddStatusLocal(Character character, CharacterAfflictions.STATUSTYPE type, float amount)
