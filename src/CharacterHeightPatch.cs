@@ -247,7 +247,7 @@ internal class CharacterHeightPatch
 		// ── Ledge rest: "lie down to rest" to fall below leniency without curse ──
 
 		// Nothing to evaluate if we are not in the mountain climbing phase (for every path)
-		if (currentHeight <= 4.0f)
+		if (currentHeight <= CurseSettings.MinimumAltitudeForCurse)
 		{
 			AbyssCurseModBase.localMaxHeight = currentHeight;
 			AbyssCurseModBase.ledgeAnchorY = currentHeight;
@@ -256,7 +256,7 @@ internal class CharacterHeightPatch
 		}
 
 		// If our height is roughly flat (within 1.5m of anchor)
-		if (Mathf.Abs(currentHeight - AbyssCurseModBase.ledgeAnchorY) <= 1.5f)
+		if (Mathf.Abs(currentHeight - AbyssCurseModBase.ledgeAnchorY) <= CurseSettings.LedgeVerticalBand)
 		{
 			AbyssCurseModBase.ledgeRestTimer += Time.deltaTime;
 			
@@ -283,7 +283,7 @@ internal class CharacterHeightPatch
 		float dropAmount = AbyssCurseModBase.localMaxHeight - currentHeight;
 
 		// Verify the drop exceeds the leniency threshold
-		if (dropAmount < 10.0f)
+		if (dropAmount < CurseSettings.HeightDropTriggerDistance)
 		{
 			return;
 		}
@@ -309,23 +309,23 @@ internal class CharacterHeightPatch
 		switch (area)
 		{
 			case "Shore":
-				ApplyCrabWithDecay(character, 0.15f, 5.0f);
+				ApplyCrabWithDecay(character, CurseSettings.ShoreCrabAmount, CurseSettings.ShoreCrabDecayDuration);
 				break;
 
 			case "Tropics":
-				AddStatusLocal(character, CharacterAfflictions.STATUSTYPE.Poison, 0.05f);
-				TriggerFall(character, 0.05f);
+				AddStatusLocal(character, CharacterAfflictions.STATUSTYPE.Poison, CurseSettings.TropicsPoison);
+				TriggerFall(character, CurseSettings.TropicsStumbleDuration);
 				break;
 
 			case "Roots":
-				AddStatusLocal(character, CharacterAfflictions.STATUSTYPE.Spores, 0.10f);
-				ApplyNumbnessLocal(character, 10.0f);
+				AddStatusLocal(character, CharacterAfflictions.STATUSTYPE.Spores, CurseSettings.RootsSpores);
+				ApplyNumbnessLocal(character, CurseSettings.RootsNumbDuration);
 				break;
 
 			case "Alpine":
-				AddStatusLocal(character, CharacterAfflictions.STATUSTYPE.Cold, 0.15f);
-				AddStatusLocal(character, CharacterAfflictions.STATUSTYPE.Drowsy, 0.10f);
-				ApplyBlindnessLocal(character, 10.0f);
+				AddStatusLocal(character, CharacterAfflictions.STATUSTYPE.Cold, CurseSettings.AlpineCold);
+				AddStatusLocal(character, CharacterAfflictions.STATUSTYPE.Drowsy, CurseSettings.AlpineDrowsy);
+				ApplyBlindnessLocal(character, CurseSettings.AlpineBlindDuration);
 				break;
 
 			case "Mesa":
@@ -333,28 +333,28 @@ internal class CharacterHeightPatch
 				bool isDay = DayNightManager.instance == null || DayNightManager.instance.isDay >= 0.5f;
 				if (isDay)
 				{
-					AddStatusLocal(character, CharacterAfflictions.STATUSTYPE.Hot, 0.15f);
+					AddStatusLocal(character, CharacterAfflictions.STATUSTYPE.Hot, CurseSettings.MesaHotDay);
 				}
 				if (!character.data.isSkeleton)
 				{
-					character.refs.afflictions.AddThorns(0, 2);
+					character.refs.afflictions.AddThorns(0, CurseSettings.MesaPhysicalThorns);
 				}
 				Vector3 mesaSpawnPos = new Vector3(character.Center.x, character.Center.y - 0.8f, character.Center.z);
 				DynamiteNetworkHelper.RequestSpawnDynamite(mesaSpawnPos);
 				break;
 
 			case "Caldera":
-				AddStatusLocal(character, CharacterAfflictions.STATUSTYPE.Hunger, 0.05f);
+				AddStatusLocal(character, CharacterAfflictions.STATUSTYPE.Hunger, CurseSettings.CalderaHunger);
 				if (isCalderaColdPhase)
 				{
-					AddStatusLocal(character, CharacterAfflictions.STATUSTYPE.Cold, 0.15f);
+					AddStatusLocal(character, CharacterAfflictions.STATUSTYPE.Cold, CurseSettings.CalderaColdInShock);
 				}
 				else
 				{
-					AddStatusLocal(character, CharacterAfflictions.STATUSTYPE.Hot, 0.15f);
+					AddStatusLocal(character, CharacterAfflictions.STATUSTYPE.Hot, CurseSettings.CalderaHot);
 					// A thermal shock starts only if none is running and at least 10 s have passed
 					// since the last one ended.
-					if (Time.time - lastThermalShockEndTime >= 10.0f && thermalShockCoroutine == null)
+					if (Time.time - lastThermalShockEndTime >= CurseSettings.ThermalShockCooldown && thermalShockCoroutine == null)
 					{
 						if (AbyssCurseModBase.Instance != null)
 						{
@@ -365,21 +365,21 @@ internal class CharacterHeightPatch
 				break;
 
 			case "TheKiln":
-				AddStatusLocal(character, CharacterAfflictions.STATUSTYPE.Injury, 0.10f);
-				AddStatusLocal(character, CharacterAfflictions.STATUSTYPE.Curse, 0.03f);
-				AddStatusLocal(character, CharacterAfflictions.STATUSTYPE.Hot, 0.20f);
-				AddStatusLocal(character, (CharacterAfflictions.STATUSTYPE)13, 0.05f);
-				AddStatusLocal(character, CharacterAfflictions.STATUSTYPE.Web, 0.30f);
+				AddStatusLocal(character, CharacterAfflictions.STATUSTYPE.Injury, CurseSettings.KilnInjury);
+				AddStatusLocal(character, CharacterAfflictions.STATUSTYPE.Curse, CurseSettings.KilnCurse);
+				AddStatusLocal(character, CharacterAfflictions.STATUSTYPE.Hot, CurseSettings.KilnHot);
+				AddStatusLocal(character, (CharacterAfflictions.STATUSTYPE)13, CurseSettings.KilnPetrify);
+				AddStatusLocal(character, CharacterAfflictions.STATUSTYPE.Web, CurseSettings.KilnWeb);
 				break;
 
 			case "Gloom":
-				AddStatusLocal(character, CharacterAfflictions.STATUSTYPE.Drowsy, 0.20f);
+				AddStatusLocal(character, CharacterAfflictions.STATUSTYPE.Drowsy, CurseSettings.GloomDrowsy);
 				// An amount of 0 is rejected by AddStatusLocal, so this line has no effect.
-				AddStatusLocal(character, CharacterAfflictions.STATUSTYPE.Curse, 0.00f);
-				ApplyNumbnessLocal(character, 20.0f);
+				AddStatusLocal(character, CharacterAfflictions.STATUSTYPE.Curse, CurseSettings.GloomCurse);
+				ApplyNumbnessLocal(character, CurseSettings.GloomNumbDuration);
 
 				// Spawn ghost ball behind the character, 20 seconds cooldown
-				if (Time.time - lastGloomGhostTime >= 20.0f)
+				if (Time.time - lastGloomGhostTime >= CurseSettings.GloomGhostCooldown)
 				{
 					lastGloomGhostTime = Time.time;
 					Vector3 spawnPos = character.Center - character.transform.forward * 4.5f + Vector3.up * 0.5f;
@@ -388,12 +388,12 @@ internal class CharacterHeightPatch
 				break;
 
 			case "TheCitadel":
-				AddStatusLocal(character, CharacterAfflictions.STATUSTYPE.Injury, 0.10f);
-				AddStatusLocal(character, CharacterAfflictions.STATUSTYPE.Curse, 0.03f);
-				AddStatusLocal(character, (CharacterAfflictions.STATUSTYPE)13, 0.075f);
-				ApplyNumbnessLocal(character, 10.0f);
-				TriggerFall(character, 1.0f);
-				ApplyCrabWithDecay(character, 0.80f, 5.0f);
+				AddStatusLocal(character, CharacterAfflictions.STATUSTYPE.Injury, CurseSettings.CitadelInjury);
+				AddStatusLocal(character, CharacterAfflictions.STATUSTYPE.Curse, CurseSettings.CitadelCurse);
+				AddStatusLocal(character, (CharacterAfflictions.STATUSTYPE)13, CurseSettings.CitadelPetrify);
+				ApplyNumbnessLocal(character, CurseSettings.CitadelNumbDuration);
+				TriggerFall(character, CurseSettings.CitadelStumbleDuration);
+				ApplyCrabWithDecay(character, CurseSettings.CitadelCrabAmount, CurseSettings.CitadelCrabDecayDuration);
 				DropHeldItem(character);
 				break;
 
@@ -401,10 +401,10 @@ internal class CharacterHeightPatch
 				// The Void curse only applies once Nadir's soul has been freed
 				if (!AbyssCurseModBase.nadirSoulFreed) return;
 
-				AddStatusLocal(character, CharacterAfflictions.STATUSTYPE.Curse, 0.10f);
-				AddStatusLocal(character, CharacterAfflictions.STATUSTYPE.Injury, 0.15f);
-				ApplyBlindnessLocal(character, 5.0f);
-				TriggerFall(character, 1.5f);
+				AddStatusLocal(character, CharacterAfflictions.STATUSTYPE.Curse, CurseSettings.VoidCurse);
+				AddStatusLocal(character, CharacterAfflictions.STATUSTYPE.Injury, CurseSettings.VoidInjury);
+				ApplyBlindnessLocal(character, CurseSettings.VoidBlindDuration);
+				TriggerFall(character, CurseSettings.VoidCollapseDuration);
 				ApplyTemporarySkeleton(character, 12.0f);
 				DropHeldItem(character);
 				break;
@@ -420,7 +420,7 @@ internal class CharacterHeightPatch
 	private static IEnumerator ThermalShockRoutine(Character character)
 	{
 		// 1. TRIGGER TEMPORARY 5-SECOND THERMAL SHOCK OR FREEZING PHASE
-		yield return AbyssCurseModBase.Instance.StartCoroutine(DoScreenShake(5.0f, 0.08f));
+		yield return AbyssCurseModBase.Instance.StartCoroutine(DoScreenShake(CurseSettings.ThermalShockInitialWarningDuration, 0.08f));
 
 		if (character == null || character.refs?.afflictions == null || character.data.dead)
 		{
@@ -436,7 +436,7 @@ internal class CharacterHeightPatch
 		if (currentHeat > 0f)
 		{
 			character.refs.afflictions.SetStatus(CharacterAfflictions.STATUSTYPE.Hot, 0f);
-			float coldToAdd = currentHeat * 1.5f;
+			float coldToAdd = currentHeat * CurseSettings.ThermalShockHeatToColdMultiplier;
 			AddStatusLocal(character, CharacterAfflictions.STATUSTYPE.Cold, coldToAdd);
 		}
 		else
@@ -452,7 +452,7 @@ internal class CharacterHeightPatch
 		yield return new WaitForSeconds(calmDuration);
 
 		// 4. TOGGLE BACK TO HOT PHASE WITH ANOTHER 4-SECOND TREMOR & SCREEN SHAKE
-		yield return AbyssCurseModBase.Instance.StartCoroutine(DoScreenShake(4.0f, 0.12f));
+		yield return AbyssCurseModBase.Instance.StartCoroutine(DoScreenShake(CurseSettings.ThermalShockReboundWarningDuration, 0.12f));
 
 		isCalderaColdPhase = false;
 
@@ -463,7 +463,7 @@ internal class CharacterHeightPatch
 			if (remainingCold > 0f)
 			{
 				character.refs.afflictions.SetStatus(CharacterAfflictions.STATUSTYPE.Cold, 0f);
-				float heatToAdd = remainingCold * 2.5f;
+				float heatToAdd = remainingCold * CurseSettings.ThermalShockColdToHeatMultiplier;
 				AddStatusLocal(character, CharacterAfflictions.STATUSTYPE.Hot, heatToAdd);
 			}
 		}
