@@ -446,10 +446,8 @@ internal class CharacterHeightPatch
 
 		// 3. TOGGLE MODE: WAIT 8s CALM PHASE
 		isCalderaColdPhase = true;
-		// Mathf.Max(0.1f, 8f) is always 8, so the calm phase lasts a fixed 8 s, and Caldera curses
-		// add Cold during it.
-		float calmDuration = Mathf.Max(0.1f, 8f);
-		yield return new WaitForSeconds(calmDuration);
+		// Caldera curses add Cold during the calm phase.
+		yield return new WaitForSeconds(8f);
 
 		// 4. TOGGLE BACK TO HOT PHASE WITH ANOTHER 4-SECOND TREMOR & SCREEN SHAKE
 		yield return AbyssCurseModBase.Instance.StartCoroutine(DoScreenShake(CurseSettings.ThermalShockReboundWarningDuration, 0.12f));
@@ -755,7 +753,7 @@ internal class CharacterHeightPatch
 			{
 				object[] data = new object[] { spawnPos.x, spawnPos.y, spawnPos.z };
 				RaiseEventOptions options = new RaiseEventOptions { Receivers = ReceiverGroup.MasterClient };
-				PhotonNetwork.RaiseEvent(189, data, options, ExitGames.Client.Photon.SendOptions.SendReliable);
+				PhotonNetwork.RaiseEvent(LobbySecurityHandler.SpawnGhostEventCode, data, options, ExitGames.Client.Photon.SendOptions.SendReliable);
 			}
 		}
 
@@ -811,7 +809,7 @@ internal class CharacterHeightPatch
 			{
 				object[] data = new object[] { spawnPos.x, spawnPos.y, spawnPos.z };
 				RaiseEventOptions options = new RaiseEventOptions { Receivers = ReceiverGroup.MasterClient };
-				PhotonNetwork.RaiseEvent(188, data, options, ExitGames.Client.Photon.SendOptions.SendReliable);
+				PhotonNetwork.RaiseEvent(LobbySecurityHandler.SpawnDynamiteEventCode, data, options, ExitGames.Client.Photon.SendOptions.SendReliable);
 			}
 		}
 

@@ -202,8 +202,6 @@ namespace UnityEngine
 	{
 		public static float Abs(float f) => Math.Abs(f);
 
-		public static float Max(float a, float b) => Math.Max(a, b);
-
 		public static float MoveTowards(float current, float target, float maxDelta) =>
 			Math.Abs(target - current) <= maxDelta ? target : current + Math.Sign(target - current) * maxDelta;
 	}
